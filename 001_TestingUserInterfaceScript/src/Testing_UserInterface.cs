@@ -79,10 +79,10 @@ namespace Testing_UserInterface_Script
                 device.PressButtons("B2", 300);
                 Wait(1000);
 
-                device.RotateRing("RING", Module_UserInterface.Direction.Right, Module_UserInterface.Speed.Fast, 200);
+                device.RotateRing("RING", Module_UserInterface.Direction.RIGHT, Module_UserInterface.Speed.FAST, 200);
                 Wait(2000);
 
-                device.RotateRing("RING", Module_UserInterface.Direction.Left, Module_UserInterface.Speed.Fast, 200);
+                device.RotateRing("RING", Module_UserInterface.Direction.LEFT, Module_UserInterface.Speed.FAST, 200);
 
             }
 

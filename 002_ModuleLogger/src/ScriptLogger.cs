@@ -47,7 +47,10 @@ namespace ModuleLogger
             COMMENT = 0,
             WARNING,
             DEBUG_INFO,
-            ERROR
+            ERROR,
+            // Plain counted messages under further names of COMMENT's value.
+            INFO = COMMENT,
+            PASS = COMMENT
         };
 
         readonly int ERR_TEST_SUCCEEDED = 0;

@@ -86,7 +86,7 @@ namespace GuardedSC
             lock (sendLock)
             {
                 SerialDataLinkLayer.OpenResultEnum openResEnum = sdllInstance.OpenPort(portName, baudRate, (SerialDataLinkLayer.ParityEnum)parEnum);
-                if (openResEnum == SerialDataLinkLayer.OpenResultEnum.OPENED)
+                if (openResEnum == SerialDataLinkLayer.OpenResultEnum.SUCCESS)
                 {
                     bool retVal;
                     try

@@ -4,7 +4,7 @@ namespace ModuleLibrary
 	/// Binds one channel name to a device, so buttons and rings can be driven without repeating
 	/// names.
 	/// </summary>
-	class ChannelUserInterface
+	public class ChannelUserInterface
 	{
 		DeviceUserInterface m_dev;
 		string m_chanName;

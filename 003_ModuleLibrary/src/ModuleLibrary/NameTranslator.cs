@@ -33,10 +33,10 @@ namespace ModuleLibrary
 
 		public NameTranslator(string filename, string sectionName, byte channelCount, bool multipleChannelDefinition, bool channelConfigRequired)
 		{
-			LogMessage(ScriptLogger.MsgSeverity.DEBUG, "Parsing file '" + filename + "' with section '" + sectionName + "'.");
+			LogMessage(ScriptLogger.MsgSeverity.DEBUG_INFO, "Parsing file '" + filename + "' with section '" + sectionName + "'.");
 
 			ParsedSection inputFile = ConfigFileParser.GetParsedFile(filename, RESERVED_WORDS);
-			LogMessage(ScriptLogger.MsgSeverity.DEBUG, "File parsing finished successfully.");
+			LogMessage(ScriptLogger.MsgSeverity.DEBUG_INFO, "File parsing finished successfully.");
 
 			try
 			{

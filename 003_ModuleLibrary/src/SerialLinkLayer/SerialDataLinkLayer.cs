@@ -207,6 +207,8 @@ namespace SerialLinkLayer
         private Thread RxMessageQueueThread;
         //wątek komunikacji przekazania wyniku transmisji ramki do wyższej warstwy
         private Thread RxSendResultQueueThread;
+        //thread handing received bytes to the receive handler where the runtime is Mono
+        private Thread RxPollingThread;
         //Tryb ustawienia
         private ModeEnum AsynchronousMode;
 
@@ -293,6 +295,15 @@ namespace SerialLinkLayer
                     RxSendResultQueueThread.IsBackground = true;
                     RxSendResultQueueThread.Name = "Send result queue";
                     RxSendResultQueueThread.Start();
+                    // Mono's SerialPort never raises DataReceived, so there a third thread polls
+                    // the port and calls the same handler.
+                    if (Type.GetType("Mono.Runtime") != null)
+                    {
+                        RxPollingThread = new Thread(RxPollingThreadStart);
+                        RxPollingThread.IsBackground = true;
+                        RxPollingThread.Name = "Receive polling";
+                        RxPollingThread.Start();
+                    }
                     return OpenResultEnum.SUCCESS;
                 }
                 catch
@@ -629,6 +640,24 @@ namespace SerialLinkLayer
                 }
                 if (m_FrameReceived != null) m_FrameReceived(received);
             } while (true);
+        }
+
+        private void RxPollingThreadStart()
+        {
+            // Ends once the port closes; an escaping exception would end the process.
+            while (SerialPortInst.IsOpen)
+            {
+                try
+                {
+                    if (SerialPortInst.BytesToRead > 0)
+                    {
+                        SerialPortInst_DataReceived(SerialPortInst, null);
+                        continue;
+                    }
+                }
+                catch { }
+                Thread.Sleep(1);
+            }
         }
 
         private void EnqueueReceivedMessage(byte[] data)
