@@ -115,8 +115,7 @@ namespace ModuleLogger
         /// <param name="testName">Started testcase.</param>
         public void StartNewLog(string file, string testName)
         {
-			ScriptLogger.Instance.LogMode = LogType.PlainText;
-            StartNewLog(file, testName, false, ScriptLogger.Instance.LogMode);
+            StartNewLog(file, testName, false, LogType.PlainText);
 		}
 
 
@@ -127,9 +126,8 @@ namespace ModuleLogger
         /// <param name="testName">Started testcase.</param>
         /// <param name="type">Log type.</param>
 		public void StartNewLog(string file, string testName, LogType type) {
-            ScriptLogger.Instance.LogMode = type;
             // This overload always turns debug output on.
-            StartNewLog(file, testName, true, ScriptLogger.Instance.LogMode);
+            StartNewLog(file, testName, true, type);
 		}
 
         /// <summary>
@@ -140,8 +138,7 @@ namespace ModuleLogger
         /// <param name="debugMode">True if debug messages of this logger should be output to log file.</param>
         public void StartNewLog(string file, string testName, bool debugMode)
         {
-            ScriptLogger.Instance.LogMode = LogType.PlainText;
-            StartNewLog(file, testName, debugMode, ScriptLogger.Instance.LogMode);
+            StartNewLog(file, testName, debugMode, LogType.PlainText);
         }
 
         /// <summary>
@@ -164,8 +161,6 @@ namespace ModuleLogger
             comment_count = 0;
 
             m_debug = debugMode;
-
-            LogEnvironmentSetting();
 
             ScriptLogger.Instance.LogMode = type;
             m_file = file;        
@@ -196,6 +191,7 @@ namespace ModuleLogger
             // The stopwatch starts after the header is written, so runtime excludes opening or
             // repairing the file.
             StartLog(testName);
+            LogEnvironmentSetting();
             m_stopWatch = Stopwatch.StartNew();
         }
 
@@ -392,8 +388,16 @@ namespace ModuleLogger
             }
         }
 
+        /// <summary>
+        /// Logs the culture, OS and runtime that a run's numbers and times depend on, as debug
+        /// messages, so only in debug mode and counted nowhere.
+        /// </summary>
         public void LogEnvironmentSetting()
         {
+            System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+            LogMessage(MsgSeverity.DEBUG_INFO, "Culture: " + culture.Name + ", decimal separator '" + culture.NumberFormat.NumberDecimalSeparator + "'.");
+            LogMessage(MsgSeverity.DEBUG_INFO, "OS version: " + Environment.OSVersion + ".");
+            LogMessage(MsgSeverity.DEBUG_INFO, "Runtime version: " + Environment.Version + ".");
         }
 
         /// <summary>

@@ -353,6 +353,8 @@ namespace MMLayer
                 if (Thread.GetData(Thread.GetNamedDataSlot("PortNameArray")) == null)
                 {
                     Thread.FreeNamedDataSlot("PortNameArray");
+                    Thread.FreeNamedDataSlot("ModuleNameArray");
+                    Thread.FreeNamedDataSlot("BaudRateList");
                     string[] allPorts = GuardedSerialConnection.GetSerialPortNames();
 
                     if (allPorts.Length == 0)

@@ -165,6 +165,7 @@ namespace ModuleLibrary
 
         public static ParsedSection GetParsedFile(string fileName, string[] reservedWordsArr)
         {
+            row = -1;
             using (sr = new StreamReader(fileName))
             {
                 List<string> reservedWordsList = new List<string>(reservedWordsArr);

@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using SerialLinkLayer;
+using Xunit;
+
+namespace Testing_UserInterface.Tests
+{
+    /// <summary>The link layer on a pseudo-terminal whose other side the test plays byte by byte.</summary>
+    public class LinkLayerTests : IDisposable
+    {
+        static readonly byte[] Reset = { 0xE9, 0x80, 0x00, 0xAE };
+        static readonly byte[] ResetAck = { 0xE9, 0x00, 0x00, 0x81 };
+        static readonly byte[] Ack40 = { 0xE9, 0x40, 0x00, 0x1A };
+
+        readonly PseudoTerminal line = new PseudoTerminal();
+        readonly SerialDataLinkLayer link = new SerialDataLinkLayer();
+        readonly List<byte[]> delivered = new List<byte[]>();
+
+        public LinkLayerTests()
+        {
+            link.FrameReceived += data => { lock (delivered) delivered.Add(data); };
+            Assert.Equal(SerialDataLinkLayer.OpenResultEnum.SUCCESS, link.OpenPort(line.SlavePath, 19200, SerialDataLinkLayer.ParityEnum.NONE));
+            Task<bool> established = Task.Run(() => link.EstablishConnection());
+            Assert.Equal(Reset, line.Read(100));
+            line.Write(ResetAck);
+            Assert.True(established.Result);
+        }
+
+        public void Dispose()
+        {
+            link.ClosePort();
+            line.Dispose();
+        }
+
+        [Fact]
+        public async Task StartPrefixAndColonBytesAreStuffed()
+        {
+            Task<SerialDataLinkLayer.SendResultEnum> sent = Task.Run(() => link.SendFrame(new byte[] { 0xE9, 0xED, 0x3A, 0x41 }));
+
+            Assert.Equal(new byte[] { 0xE9, 0x40, 0x04, 0xED, 0x16, 0xED, 0x12, 0xED, 0xC5, 0x41, 0xE3 }, line.Read(100));
+            line.Write(Ack40);
+            Assert.Equal(SerialDataLinkLayer.SendResultEnum.ACKNOWLEDGED, await sent);
+        }
+
+        [Fact]
+        public void BadCrcIsDroppedAndARepeatIsAcknowledgedButNotDelivered()
+        {
+            // DATA "hi" numbered 0x40; its CRC is 0xE9, stuffed.
+            byte[] frame = { 0xE9, 0x40, 0x04, 0x00, 0x00, 0x68, 0x69, 0xED, 0x16 };
+
+            line.Write(0xE9, 0x40, 0x04, 0x00, 0x00, 0x68, 0x69, 0x00);
+            Assert.Empty(line.Read(300));
+            line.Write(frame);
+            Assert.Equal(Ack40, line.Read(100));
+            line.Write(frame);
+            Assert.Equal(Ack40, line.Read(300));
+
+            lock (delivered)
+            {
+                Assert.Equal(new byte[] { 0x00, 0x00, 0x68, 0x69 }, Assert.Single(delivered));
+            }
+        }
+
+        [Fact]
+        public async Task UnacknowledgedFrameGoesOutFourTimesThenReportsNoResponse()
+        {
+            Task<SerialDataLinkLayer.SendResultEnum> sent = Task.Run(() => link.SendFrame(new byte[] { 1, 0 }));
+
+            byte[] wire = line.Read(1200);
+            Assert.Equal(4, wire.Count(b => b == 0xE9));
+            Assert.Equal(SerialDataLinkLayer.SendResultEnum.NO_RESPONSE, await sent);
+        }
+    }
+}
