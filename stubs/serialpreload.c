@@ -62,39 +62,24 @@ static int refused(const char *path)
 	return 0;
 }
 
-static mode_t mode_argument(int flags, va_list args)
-{
-	return (flags & (O_CREAT | O_TMPFILE)) ? va_arg(args, mode_t) : 0;
-}
+/* open and open64 both refuse the console, then hand on to the real function of their name. */
+#define REFUSING_OPEN(name) \
+	int name(const char *path, int flags, ...) \
+	{ \
+		static int (*real)(const char *, int, ...); \
+		va_list args; \
+		mode_t mode = 0; \
+		\
+		va_start(args, flags); \
+		if (flags & (O_CREAT | O_TMPFILE)) \
+			mode = va_arg(args, mode_t); \
+		va_end(args); \
+		if (refused(path)) \
+			return -1; \
+		if (real == NULL) \
+			real = (int (*)(const char *, int, ...))dlsym(RTLD_NEXT, #name); \
+		return real(path, flags, mode); \
+	}
 
-int open(const char *path, int flags, ...)
-{
-	static int (*real_open)(const char *, int, ...);
-	va_list args;
-	mode_t mode;
-
-	va_start(args, flags);
-	mode = mode_argument(flags, args);
-	va_end(args);
-	if (refused(path))
-		return -1;
-	if (real_open == NULL)
-		real_open = (int (*)(const char *, int, ...))dlsym(RTLD_NEXT, "open");
-	return real_open(path, flags, mode);
-}
-
-int open64(const char *path, int flags, ...)
-{
-	static int (*real_open64)(const char *, int, ...);
-	va_list args;
-	mode_t mode;
-
-	va_start(args, flags);
-	mode = mode_argument(flags, args);
-	va_end(args);
-	if (refused(path))
-		return -1;
-	if (real_open64 == NULL)
-		real_open64 = (int (*)(const char *, int, ...))dlsym(RTLD_NEXT, "open64");
-	return real_open64(path, flags, mode);
-}
+REFUSING_OPEN(open)
+REFUSING_OPEN(open64)

@@ -35,6 +35,7 @@ namespace Testing_UserInterface.Tests
         public virtual void Dispose()
         {
             Module_UserInterface.Deinit();
+            Directory.Delete(Folder, true);
         }
 
         static string FindRoot()
