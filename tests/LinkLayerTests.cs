@@ -22,10 +22,16 @@ namespace Testing_UserInterface.Tests
         {
             link.FrameReceived += data => { lock (delivered) delivered.Add(data); };
             Assert.Equal(SerialDataLinkLayer.OpenResultEnum.SUCCESS, link.OpenPort(line.SlavePath, 19200, SerialDataLinkLayer.ParityEnum.NONE));
-            Task<bool> established = Task.Run(() => link.EstablishConnection());
+            Task<bool> established = OnOwnThread(link.EstablishConnection);
             Assert.Equal(Reset, line.Read(100));
             line.Write(ResetAck);
             Assert.True(established.Result);
+        }
+
+        /// <summary>Runs a blocking call on a thread of its own, so the timers keep the pool.</summary>
+        static Task<T> OnOwnThread<T>(Func<T> call)
+        {
+            return Task.Factory.StartNew(call, TaskCreationOptions.LongRunning);
         }
 
         public void Dispose()
@@ -37,7 +43,7 @@ namespace Testing_UserInterface.Tests
         [Fact]
         public async Task StartPrefixAndColonBytesAreStuffed()
         {
-            Task<SerialDataLinkLayer.SendResultEnum> sent = Task.Run(() => link.SendFrame(new byte[] { 0xE9, 0xED, 0x3A, 0x41 }));
+            Task<SerialDataLinkLayer.SendResultEnum> sent = OnOwnThread(() => link.SendFrame(new byte[] { 0xE9, 0xED, 0x3A, 0x41 }));
 
             Assert.Equal(new byte[] { 0xE9, 0x40, 0x04, 0xED, 0x16, 0xED, 0x12, 0xED, 0xC5, 0x41, 0xE3 }, line.Read(100));
             line.Write(Ack40);
@@ -51,7 +57,7 @@ namespace Testing_UserInterface.Tests
             byte[] frame = { 0xE9, 0x40, 0x04, 0x00, 0x00, 0x68, 0x69, 0xED, 0x16 };
 
             line.Write(0xE9, 0x40, 0x04, 0x00, 0x00, 0x68, 0x69, 0x00);
-            Assert.Empty(line.Read(300));
+            Assert.Empty(line.Read(100));
             line.Write(frame);
             Assert.Equal(Ack40, line.Read(100));
             line.Write(frame);
@@ -66,9 +72,10 @@ namespace Testing_UserInterface.Tests
         [Fact]
         public async Task UnacknowledgedFrameGoesOutFourTimesThenReportsNoResponse()
         {
-            Task<SerialDataLinkLayer.SendResultEnum> sent = Task.Run(() => link.SendFrame(new byte[] { 1, 0 }));
+            Task<SerialDataLinkLayer.SendResultEnum> sent = OnOwnThread(() => link.SendFrame(new byte[] { 1, 0 }));
 
-            byte[] wire = line.Read(1200);
+            List<byte> wire = new List<byte>(line.Read(100));
+            while (!sent.IsCompleted) wire.AddRange(line.Read(100));
             Assert.Equal(4, wire.Count(b => b == 0xE9));
             Assert.Equal(SerialDataLinkLayer.SendResultEnum.NO_RESPONSE, await sent);
         }

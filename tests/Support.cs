@@ -197,18 +197,22 @@ namespace Testing_UserInterface.Tests
             write(master, data, (IntPtr)data.Length);
         }
 
-        /// <summary>Returns all bytes that arrive within the given time.</summary>
+        /// <summary>
+        /// Waits up to a second for a first byte, then returns it with all bytes that follow
+        /// within the given time.
+        /// </summary>
         public byte[] Read(int milliseconds)
         {
             List<byte> data = new List<byte>();
             byte[] buffer = new byte[4096];
             Stopwatch watch = Stopwatch.StartNew();
             int left;
-            while ((left = milliseconds - (int)watch.ElapsedMilliseconds) > 0)
+            while ((left = (data.Count == 0 ? 1000 : milliseconds) - (int)watch.ElapsedMilliseconds) > 0)
             {
                 PollFd fd = new PollFd { Fd = master, Events = 1 };
                 if (poll(ref fd, 1, left) > 0)
                 {
+                    if (data.Count == 0) watch.Restart();
                     int count = (int)read(master, buffer, (IntPtr)buffer.Length);
                     for (int i = 0; i < count; i++) data.Add(buffer[i]);
                 }
