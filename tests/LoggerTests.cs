@@ -25,12 +25,13 @@ namespace Testing_UserInterface.Tests
 
             Assert.StartsWith("Test 'logger' starts in ", lines[0]);
             Assert.EndsWith("] a comment ", lines[1]);
-            Assert.Contains("] (WW) a warning", lines[2]);
-            Assert.Contains("] (EE) an error", lines[3]);
-            Assert.Contains("] Test statistics: 1 comment(s), 1 warning(s), 1 error(s).", lines[4]);
-            Assert.Equal("Test PASSED.", lines[5]);
-            Assert.StartsWith("Test runtime ", lines[6]);
-            Assert.Equal(7, lines.Length);
+            Assert.EndsWith("] a pass ", lines[2]);
+            Assert.Contains("] (WW) a warning", lines[3]);
+            Assert.Contains("] (EE) an error", lines[4]);
+            Assert.Contains("] Test statistics: 2 comment(s), 1 warning(s), 1 error(s).", lines[5]);
+            Assert.Equal("Test PASSED.", lines[6]);
+            Assert.StartsWith("Test runtime ", lines[7]);
+            Assert.Equal(8, lines.Length);
         }
 
         [Fact]
@@ -44,11 +45,13 @@ namespace Testing_UserInterface.Tests
             Assert.Equal("logger", doc.DocumentElement.GetAttribute("name"));
             XmlElement loop = (XmlElement)doc.SelectSingleNode("/test_group/loop[@loop='0']");
             Assert.Single(doc.SelectNodes("/test_group/loop"));
+            Assert.Equal("a comment", loop.SelectSingleNode("event[@severity='COMMENT'][string='a comment']/string").InnerText);
+            Assert.Equal("a pass", loop.SelectSingleNode("event[@severity='PASS']/string").InnerText);
             Assert.Equal("a warning", loop.SelectSingleNode("event[@severity='WARNING']/string").InnerText);
             Assert.Equal("a debug message", loop.SelectSingleNode("event[@severity='DEBUG_INFO'][string='a debug message']/string").InnerText);
             Assert.Equal("an error", loop.SelectSingleNode("event[@severity='ERROR']/string").InnerText);
             XmlElement stats = (XmlElement)loop.SelectSingleNode("stats");
-            Assert.Equal("1 1 1", stats.GetAttribute("comments") + " " + stats.GetAttribute("warnings") + " " + stats.GetAttribute("errors"));
+            Assert.Equal("2 1 1", stats.GetAttribute("comments") + " " + stats.GetAttribute("warnings") + " " + stats.GetAttribute("errors"));
             Assert.Equal("pass", ((XmlElement)loop.SelectSingleNode("result")).GetAttribute("result"));
         }
 

@@ -245,6 +245,7 @@ namespace Testing_UserInterface.Tests
                 log.StartNewLog(args[1], "logger", LogType.XML);
             }
             log.LogMessage(ScriptLogger.MsgSeverity.COMMENT, "a comment");
+            log.LogMessage(ScriptLogger.MsgSeverity.PASS, "a pass");
             log.LogMessage(ScriptLogger.MsgSeverity.WARNING, "a warning");
             log.LogMessage(ScriptLogger.MsgSeverity.DEBUG_INFO, "a debug message");
             log.LogMessage(ScriptLogger.MsgSeverity.ERROR, "an error");

@@ -48,9 +48,8 @@ namespace ModuleLogger
             WARNING,
             DEBUG_INFO,
             ERROR,
-            // Plain counted messages under further names of COMMENT's value.
-            INFO = COMMENT,
-            PASS = COMMENT
+            INFO,
+            PASS
         };
 
         readonly int ERR_TEST_SUCCEEDED = 0;
@@ -580,6 +579,8 @@ namespace ModuleLogger
             switch (severity)
             {
                 case MsgSeverity.COMMENT:
+                case MsgSeverity.INFO:
+                case MsgSeverity.PASS:
                     comment_count++;
                     break;
                 case MsgSeverity.WARNING:

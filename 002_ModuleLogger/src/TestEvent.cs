@@ -41,8 +41,8 @@ namespace ModuleLogger
         public override string ToString()
         {
             // Indexed by the MsgSeverity value, so this array must stay in step with that enum's
-            // order: COMMENT 0, WARNING 1, DEBUG_INFO 2, ERROR 3.
-            string[] severityNames = new string[] { "", " (WW)", " (DD)", " (EE)" };
+            // order: COMMENT 0, WARNING 1, DEBUG_INFO 2, ERROR 3, INFO 4, PASS 5.
+            string[] severityNames = new string[] { "", " (WW)", " (DD)", " (EE)", "", "" };
 
             return "[" + this.time.ToString("yyyy-MM-dd HH:mm:ss.fff") + "]" + severityNames[(int)this.severity] + " " + this.message + " " + this.data;
         }
