@@ -67,7 +67,7 @@ namespace Testing_UserInterface.Tests
         }
 
         [Fact]
-        public void AppendingToATextLogWritesADividerInsteadOfAHeader()
+        public void AppendingToATextLogWritesADividerAndAHeader()
         {
             string path = StartTextLog(false);
             Log.LogMessage(ScriptLogger.MsgSeverity.COMMENT, "first run");
@@ -75,9 +75,10 @@ namespace Testing_UserInterface.Tests
             Log.LogMessage(ScriptLogger.MsgSeverity.COMMENT, "second run");
 
             string[] lines = File.ReadAllLines(path);
-            Assert.Equal(4, lines.Length);
+            Assert.Equal(5, lines.Length);
             Assert.Equal(new string('-', 50), lines[2]);
-            Assert.EndsWith("second run ", lines[3]);
+            Assert.StartsWith("Test 'test' starts in ", lines[3]);
+            Assert.EndsWith("second run ", lines[4]);
         }
 
         [Fact]
@@ -148,6 +149,8 @@ namespace Testing_UserInterface.Tests
         {
             string path = InFolder("cut");
             File.WriteAllText(path + ".xml", "<?xml version=\"1.0\"?>\r\n<test_group name=\"cut\">\r\n\t<loop loop=\"0\">\r\n\t\t<start>then</start>\r\n");
+            // Starting the XML log closes this text log in its own mode.
+            StartTextLog(false);
             Log.StartNewLog(path, "cut", LogType.XML);
             Log.LogMessage(ScriptLogger.MsgSeverity.WARNING, "after repair");
             // Starting a text log closes the XML log in its own mode.

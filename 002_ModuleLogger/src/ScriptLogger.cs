@@ -217,6 +217,7 @@ namespace ModuleLogger
                     if (!e.Message.Contains("Unexpected end of file has occurred. The following elements are not closed: "))
                     {
                         Console.WriteLine("File structure not recognized. Please delete "+m_file+" and try again.");
+                        rw.Close();
                        throw new Exception("File structure not recognized. Please delete "+m_file+" and try again.");
                     }
                     // The parser text after ": " lists the open elements, separated by ", " and
@@ -296,7 +297,7 @@ namespace ModuleLogger
 
                     // Kept so FinishLog can close the root element this log opened.
                     docElement = "</test_group>";
-                    WriteToTextFile("<test_group name=\"" + testName +"\">");
+                    WriteToTextFile("<test_group name=\"" + System.Security.SecurityElement.Escape(testName) +"\">");
                 }
                 catch (Exception e)
                 {
@@ -372,14 +373,14 @@ namespace ModuleLogger
                 {
                     m_sw = new StreamWriter(m_file);
                     m_sw.AutoFlush = true;
-
-                    // Quotes the name and adds a space so the header reads correctly with or
-                    // without a name.
-                    if (testName != null && testName.Length > 0)
-                        testName = "'" + testName + "' ";
-
-                    WriteToTextFile("Test " + testName + "starts in " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"));
                 }
+
+                // Quotes the name and adds a space so the header reads correctly with or
+                // without a name.
+                if (testName != null && testName.Length > 0)
+                    testName = "'" + testName + "' ";
+
+                WriteToTextFile("Test " + testName + "starts in " + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"));
             }
             catch (Exception e)
             {
