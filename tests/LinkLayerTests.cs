@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using GuardedSC;
 using SerialLinkLayer;
 using Xunit;
 
@@ -10,9 +12,9 @@ namespace Testing_UserInterface.Tests
     /// <summary>The link layer on a pseudo-terminal whose other side the test plays byte by byte.</summary>
     public class LinkLayerTests : IDisposable
     {
-        static readonly byte[] Reset = { 0xE9, 0x80, 0x00, 0xAE };
-        static readonly byte[] ResetAck = { 0xE9, 0x00, 0x00, 0x81 };
-        static readonly byte[] Ack40 = { 0xE9, 0x40, 0x00, 0x1A };
+        internal static readonly byte[] Reset = { 0xE9, 0x80, 0x00, 0xAE };
+        internal static readonly byte[] ResetAck = { 0xE9, 0x00, 0x00, 0x81 };
+        internal static readonly byte[] Ack40 = { 0xE9, 0x40, 0x00, 0x1A };
 
         readonly PseudoTerminal line = new PseudoTerminal();
         readonly SerialDataLinkLayer link = new SerialDataLinkLayer();
@@ -29,7 +31,7 @@ namespace Testing_UserInterface.Tests
         }
 
         /// <summary>Runs a blocking call on a thread of its own, so the timers keep the pool.</summary>
-        static Task<T> OnOwnThread<T>(Func<T> call)
+        internal static Task<T> OnOwnThread<T>(Func<T> call)
         {
             return Task.Factory.StartNew(call, TaskCreationOptions.LongRunning);
         }
@@ -78,6 +80,67 @@ namespace Testing_UserInterface.Tests
             while (!sent.IsCompleted) wire.AddRange(line.Read(100));
             Assert.Equal(4, wire.Count(b => b == 0xE9));
             Assert.Equal(SerialDataLinkLayer.SendResultEnum.NO_RESPONSE, await sent);
+        }
+
+        [Fact]
+        public async Task CallsRefusedWhileAFrameAwaitsItsAckLeaveTheAckToItsSender()
+        {
+            Task<SerialDataLinkLayer.SendResultEnum> sent = OnOwnThread(() => link.SendFrame(new byte[] { 1, 0 }));
+            line.Read(100);
+
+            Assert.Equal(SerialDataLinkLayer.SendResultEnum.FAIL, link.SendFrameAsynchronously(new byte[] { 1, 0 }));
+            Assert.False(link.EstablishConnection());
+            line.Write(Ack40);
+
+            Assert.Same(sent, await Task.WhenAny(sent, Task.Delay(1000)));
+            Assert.Equal(SerialDataLinkLayer.SendResultEnum.ACKNOWLEDGED, await sent);
+        }
+
+        [Fact]
+        public async Task PeerResetFailsTheWaitingSendAndReachesEveryResetHandler()
+        {
+            int resets = 0;
+            link.ConnectionReset += () => Interlocked.Increment(ref resets);
+            link.ConnectionReset += () => Interlocked.Increment(ref resets);
+            Task<SerialDataLinkLayer.SendResultEnum> sent = OnOwnThread(() => link.SendFrame(new byte[] { 1, 0 }));
+            line.Read(100);
+
+            line.Write(Reset);
+
+            Assert.Same(sent, await Task.WhenAny(sent, Task.Delay(1000)));
+            Assert.Equal(SerialDataLinkLayer.SendResultEnum.NO_RESPONSE, await sent);
+            Assert.True(TestBase.WaitUntil(() => resets == 2, 1000));
+            Assert.True(link.IsOpen);
+        }
+    }
+
+    public class GuardedConnectionTests
+    {
+        [Fact]
+        public async Task WatchdogRestartsAfterAnAsynchronousSendThatNoHandlerAwaits()
+        {
+            using (PseudoTerminal line = new PseudoTerminal())
+            {
+                GuardedSerialConnection connection = new GuardedSerialConnection(0, new byte[] { 1, 0 });
+                Task<GuardedSerialConnection.ConnectionResultEnum> opened = LinkLayerTests.OnOwnThread(() => connection.OpenPortConnection(line.SlavePath, 19200, GuardedSerialConnection.ParityEnum.NONE));
+                Assert.Equal(LinkLayerTests.Reset, line.Read(100));
+                line.Write(LinkLayerTests.ResetAck);
+                Assert.Equal(GuardedSerialConnection.ConnectionResultEnum.ESTABLISHED, await opened);
+                try
+                {
+                    connection.StartWatchdog(300);
+                    Assert.Equal(GuardedSerialConnection.SendResultEnum.TRANSMITTED, connection.SendFrameAsynchronously(new byte[] { 0, 0, 0x41 }));
+                    line.Read(100);
+                    line.Write(LinkLayerTests.Ack40);
+
+                    // The NOP keep-alive, numbered 0x00.
+                    Assert.Equal(new byte[] { 0xE9, 0x00, 0x02, 0x01, 0x00 }, line.Read(100).Take(5));
+                }
+                finally
+                {
+                    connection.ClosePortConnection();
+                }
+            }
         }
     }
 }

@@ -21,6 +21,16 @@ namespace Testing_UserInterface.Tests
             Assert.Equal(1, names.GetModulesCount());
         }
 
+        [Fact]
+        public void QuotedParameterEndsAtItsClosingQuote()
+        {
+            StartTextLog(false);
+            NameTranslator names = new NameTranslator(WriteMapping("Family userInterface\nDevice D\nB1 \"0\" 1 cfg\nEndDevice\nEndFamily\n"), "userInterface", 6, false, true);
+
+            Assert.Equal(1, names.GetDeviceChannelAddr("D", "B1"));
+            Assert.Equal("cfg", names.GetDeviceChannelConfigStr("D", "B1"));
+        }
+
         [Theory]
         [InlineData("Family userInterface\nDevice D\nB1 0 1\nEndDevice\n", "<ConfigFileParser> Unexpected end of file: (row=3)!")]
         [InlineData("Family userInterface\nDevice D\nB1 0\nEndDevice\nEndFamily\n", "<ConfigFileParser> Element have to has two or three parameters: (row=2)!")]

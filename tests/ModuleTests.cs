@@ -119,6 +119,8 @@ namespace Testing_UserInterface.Tests
                 Assert.True(WaitUntil(() => { lock (results) return results.Count > 0; }, 2000));
                 Assert.Equal("0:True", results[0]);
                 Assert.Equal(new[] { ":UORN0001" }, module.Commands(1));
+                // Closed here and again below, where nothing is left to close.
+                layer.ClosePorts();
             }
             finally
             {

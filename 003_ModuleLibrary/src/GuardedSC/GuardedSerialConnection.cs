@@ -95,8 +95,9 @@ namespace GuardedSC
                     }
                     catch (Exception e)
                     {
-                        // A failure while establishing escapes with the port still open, while the
+                        // A failure while establishing closes the port before it escapes, and the
                         // lock is left as the exception propagates.
+                        ClosePortConnection();
                         throw new Exception("Establish error", e);
                     }
                     if (retVal == true)
@@ -218,13 +219,13 @@ namespace GuardedSC
 
         private void AsyncSendResultMethod(SerialDataLinkLayer.SendResultEnum resEnum)
         {
+            // The timer is restarted whether or not a handler is subscribed.
+            if (WDInst != null)
+            {
+                WDInst.Start();
+            }
             if (AsyncSendResult != null)
             {
-                // The timer is restarted only when a handler is subscribed.
-                if (WDInst != null)
-                {
-                    WDInst.Start();
-                }
                 AsyncSendResult(feedbackIndex, (SendResultEnum)resEnum);
             }
         }
@@ -239,9 +240,7 @@ namespace GuardedSC
                     SendResultEnum retEnum = (SendResultEnum)sdllInstance.SendFrame(nopMessagePrefix);
                     if ((retEnum == SendResultEnum.FAIL) || (retEnum == SendResultEnum.NO_RESPONSE))
                     {
-                        // Invoked without a null check, so a subscriber to WatchdogTimeout must
-                        // exist before the watchdog fires.
-                        WatchdogTimeout(feedbackIndex);
+                        if (WatchdogTimeout != null) WatchdogTimeout(feedbackIndex);
                     }
                     else
                     {
@@ -250,7 +249,7 @@ namespace GuardedSC
                 }
                 catch
                 {
-                    WatchdogTimeout(feedbackIndex);
+                    if (WatchdogTimeout != null) WatchdogTimeout(feedbackIndex);
                 }
                 finally
                 {
@@ -259,7 +258,12 @@ namespace GuardedSC
             }
             else
             {
-                WDInst.Start();
+                // Waits for the send or close that holds the lock, and rearms only while the
+                // port is still open.
+                lock (sendLock)
+                {
+                    if (sdllInstance.IsOpen) WDInst.Start();
+                }
             }
         }
     }

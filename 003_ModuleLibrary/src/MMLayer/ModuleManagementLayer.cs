@@ -474,10 +474,11 @@ namespace MMLayer
         public void ActivateFoundModules()
         {
             LogMessage(ScriptLogger.MsgSeverity.INFO, "Activating modules...");
-            List<GuardedSerialConnection> nonNullGSCList = new List<GuardedSerialConnection>(gscInstArray);
+            List<GuardedSerialConnection> nonNullGSCList = new List<GuardedSerialConnection>(gscInstArray ?? new GuardedSerialConnection[0]);
             if (nonNullGSCList.Count == 0)
             {
                 LogEndScriptError("No suitable modules to activate exists.");
+                return;
             }
 
             // The activation frame carries no payload, only type 4 and the reserved byte.
@@ -494,7 +495,8 @@ namespace MMLayer
 
         public void ClosePorts()
         {
-            DismissAllGSCs();
+            // A failed search or an earlier close leaves no connections to close.
+            if (gscInstArray != null) DismissAllGSCs();
         }
         #endregion
         #endregion internal function interfaces

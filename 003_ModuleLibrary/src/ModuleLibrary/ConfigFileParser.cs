@@ -66,7 +66,7 @@ namespace ModuleLibrary
                     switch (symbol)
                     {
                         // An opening quote starts a quoted word; a closing quote adds the word and
-                        // stays in quoted mode for the rest of the line.
+                        // ends quoted mode.
                         case '"':
                             if (longWord)
                             {
@@ -75,6 +75,7 @@ namespace ModuleLibrary
                                     wordList.Add(new String(charList.ToArray()));
                                     charList.Clear();
                                 }
+                                longWord = false;
                             }
                             else
                             {

@@ -23,7 +23,7 @@ namespace ModuleLibrary
 		Dictionary<string, byte> m_channelAddr = new Dictionary<string, byte>();
 		Dictionary<string, string> m_configStr = new Dictionary<string, string>();
 
-		byte m_modulesCount;
+		int m_modulesCount;
 
 		/// <summary>
 		/// Nesting order of sections: "Family" blocks hold "Device" blocks, each closed by
@@ -242,7 +242,7 @@ namespace ModuleLibrary
 			return false;
 		}
 
-		public byte GetModulesCount()
+		public int GetModulesCount()
 		{
 			return m_modulesCount;
 		}

@@ -345,8 +345,9 @@ namespace SerialLinkLayer
             lock (StateMachineLock)
             {
                 // Set before the reset is sent so the reset ACK is routed to EstablishResponse
-                // rather than to a synchronous or asynchronous sender.
-                AsynchronousMode = ModeEnum.ESTABLISH;
+                // rather than to a synchronous or asynchronous sender; a call that sends no reset
+                // leaves the routing of a pending frame's result as it is.
+                if (TransmitState == TSEnum.NOT_INITIALIZED) AsynchronousMode = ModeEnum.ESTABLISH;
                 switch (TransmitState)
                 {
                     case TSEnum.NOT_INITIALIZED:
@@ -408,8 +409,8 @@ namespace SerialLinkLayer
 
         private void MessageAcknowledgeEvent(SendResultEnum success)
         {
-            // Results are routed by the mode of the most recent call; with NOT_INITIALIZED a
-            // result is dropped.
+            // Results are routed by the mode of the most recent call that sent a frame; with
+            // NOT_INITIALIZED a result is dropped.
             switch (AsynchronousMode)
             {
                 case ModeEnum.ASYNHCRONOUS:
@@ -479,7 +480,8 @@ namespace SerialLinkLayer
             SendResultEnum status;
             lock (StateMachineLock)
             {
-                AsynchronousMode = ModeEnum.ASYNHCRONOUS;
+                // A send refused while another frame awaits its ACK leaves that frame's routing.
+                if (TransmitState == TSEnum.READY) AsynchronousMode = ModeEnum.ASYNHCRONOUS;
                 status = StartTransmission(appData);
             }
             return status;
@@ -490,7 +492,7 @@ namespace SerialLinkLayer
             SendResultEnum status;
             lock (StateMachineLock)
             {
-                AsynchronousMode = ModeEnum.SYNCHRONOUS;
+                if (TransmitState == TSEnum.READY) AsynchronousMode = ModeEnum.SYNCHRONOUS;
                 status = this.StartTransmission(appData);
             }
             // Only TRANSMITTED means a frame went out; any other status means no result will ever
@@ -561,6 +563,8 @@ namespace SerialLinkLayer
             try
             {
                 if (appData.Length > MAX_MESSAGE_LENGTH) throw new Exception("Too long message");
+                // A zero length marks a control frame, so a data frame needs a payload.
+                if (appData.Length == 0) throw new Exception("Empty message");
                 CyclicRedundancyCheck crc = new CyclicRedundancyCheck(CRC_SEED);
                 List<byte> data = new List<byte>(appData.Length + FRAME_OVERHEAD);
                 data.Add(START_BYTE);
@@ -636,6 +640,8 @@ namespace SerialLinkLayer
                 if (!SerialPortInst.IsOpen) break;
                 lock (RxMessageQueue)
                 {
+                    // Another dispatcher or ClosePort may have emptied the queue since the wait.
+                    if (RxMessageQueue.Count == 0) continue;
                     received = RxMessageQueue.Dequeue();
                 }
                 if (m_FrameReceived != null) m_FrameReceived(received);
@@ -686,14 +692,17 @@ namespace SerialLinkLayer
                         {
                             case TSEnum.READY:
                             case TSEnum.WAITING_FOR_ACK:
-                                // Raised through BeginInvoke so handlers do not run while
+                                // A frame still awaiting its ACK is lost with the peer's reset.
+                                if (TransmitState == TSEnum.WAITING_FOR_ACK) MessageAcknowledgeEvent(SendResultEnum.FAIL);
+                                // Raised through BeginInvoke, one handler at a time as BeginInvoke
+                                // takes a single target, so handlers do not run while
                                 // StateMachineLock is held.
-                                if (m_ConnectionReset != null) m_ConnectionReset.BeginInvoke(new AsyncCallback(ConnectionResetAsyncResult),null);
+                                if (m_ConnectionReset != null) foreach (t_CommunicationResetDelegate handler in m_ConnectionReset.GetInvocationList()) handler.BeginInvoke(new AsyncCallback(ConnectionResetAsyncResult),null);
                                 break;
                             case TSEnum.NOT_INITIALIZED:
                             case TSEnum.WAITING_FOR_RESET_ACK:
                                 MessageAcknowledgeEvent(SendResultEnum.ACKNOWLEDGED);
-                                if (m_ConnectionEstablished != null) m_ConnectionEstablished.BeginInvoke(new AsyncCallback(ConnectionEstablishedAsyncResult), null);
+                                if (m_ConnectionEstablished != null) foreach (t_CommunicationEstablishedDelegate handler in m_ConnectionEstablished.GetInvocationList()) handler.BeginInvoke(new AsyncCallback(ConnectionEstablishedAsyncResult), null);
                                 break;
                         }
                         ResponseTimer.Stop();
