@@ -57,7 +57,7 @@ namespace MMLayer
         
         //NOP message is used to prevent port from throwing exception while no module is connected : this ensures a one-byte dummy frame
         //NOP functionality is also used to connect different frames in pipe-lined version
-        private byte[] nopMessagePrefix = new byte[] { 1, 0 };  
+        private byte[] nopMessagePrefix = new byte[] { (byte)MessageTypeByte.NOP, (byte)ReservedByte.NO_DATA };  
 
         /// <summary>
         /// Maps a port index (the fbIndex given to each connection) to a family index. Events from
@@ -114,7 +114,7 @@ namespace MMLayer
             int i = 0;
             int crossCheckCount=0;
 
-            for (var a = 0; a < sharedScanResultTable.ModuleNameArray.Length; a++)
+            for (var pass = 0; pass < sharedScanResultTable.ModuleNameArray.Length; pass++)
             {
                 for (var index = 0; index < sharedScanResultTable.ModuleNameArray.Length; index++)
                 {
@@ -139,8 +139,7 @@ namespace MMLayer
             // The family index is the last character of the name and must be a digit 0-9,
             // otherwise Convert.ToByte throws. For example "Temp3" gives 3 and "Temp12" gives 2.
             var modNameStr = modName.ToCharArray(); //works only for module family index in range 0-9 (the structure can be changed to StartsWith)
-            byte disarc = Convert.ToByte(modNameStr[modNameStr.Length-1].ToString());
-            return disarc;
+            return Convert.ToByte(modNameStr[modNameStr.Length-1].ToString());
 
         }
 
@@ -482,7 +481,7 @@ namespace MMLayer
             }
 
             // The activation frame carries no payload, only type 4 and the reserved byte.
-            byte[] frame = new byte[2];
+            byte[] frame = new byte[frameHeadingLength];
             frame[0] = (byte)MessageTypeByte.ACTIVATE_MODULE;
             frame[1] = (byte)ReservedByte.NO_DATA;
 
@@ -514,7 +513,7 @@ namespace MMLayer
             if ((byte)MessageTypeByte.DATA == message[0]) // data frame
             {
                 byte[] payload = new byte[message.Length - frameHeadingLength];
-                Array.Copy(message, 2, payload, 0, message.Length - frameHeadingLength);
+                Array.Copy(message, frameHeadingLength, payload, 0, message.Length - frameHeadingLength);
 
                 // The feedback index is the port number, and it is translated to the module number
                 // before reporting.
@@ -581,7 +580,7 @@ namespace MMLayer
                 {
                     case GuardedSerialConnection.ConnectionResultEnum.ESTABLISHED:
                         //send a module name query frame
-                        byte[] frame = new byte[2];
+                        byte[] frame = new byte[frameHeadingLength];
                         frame[0] = (byte)MessageTypeByte.MODULE_NAME_QUERY;
                         frame[1] = (byte)ReservedByte.NO_DATA;
                         if (debugMode)
