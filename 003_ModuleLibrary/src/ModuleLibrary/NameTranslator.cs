@@ -83,7 +83,7 @@ namespace ModuleLibrary
 						// byte.Parse rejects values outside 0..255, and the catch ends the script.
 						moduleAddr = byte.Parse(paramList[(int)ELEMENT_INDEX.MODULEADDR]);
 						channelAddr = byte.Parse(paramList[(int)ELEMENT_INDEX.CHANNELADDR]);
-						if (paramList.Count > 2)
+						if (paramList.Count > (int)ELEMENT_INDEX.CONFIGSTR)
 						{
 							configStr = paramList[(int)ELEMENT_INDEX.CONFIGSTR];
 						}
@@ -160,7 +160,7 @@ namespace ModuleLibrary
 				{
 					try
 					{
-						modNumber = byte.Parse(channel.ElementParams[0]);
+						modNumber = byte.Parse(channel.ElementParams[(int)ELEMENT_INDEX.MODULEADDR]);
 						if (modNumber >= m_modulesCount)
 						{
 							m_modulesCount = modNumber;
