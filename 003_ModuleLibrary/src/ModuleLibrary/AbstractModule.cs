@@ -290,8 +290,8 @@ namespace ModuleLibrary
             // base.ToString() on object returns the full type name of the runtime class, e.g.
             // "ModuleLibrary.Module_UserInterface", so the last segment after splitting is
             // "Module_UserInterface".
-            string nameParts = base.ToString();
-            string[] names = nameParts.Split('.');
+            string fullName = base.ToString();
+            string[] names = fullName.Split('.');
             return "<" + names[names.Length - 1] + "> " + message;
         }
 
@@ -303,8 +303,8 @@ namespace ModuleLibrary
         /// <returns>Extended message.</returns>
         private string AddBaseClassNameToMsg(string devName, string message) // remove hardcoded module library name from log
         {
-            string nameParts = base.ToString();
-            string[] names = nameParts.Split('.');
+            string fullName = base.ToString();
+            string[] names = fullName.Split('.');
             // Example: devName "Panel" gives "<Module_UserInterface[Panel]> message".
             return "<" + names[names.Length - 1] + "[" + devName + "]> " + message;
         }
@@ -318,8 +318,8 @@ namespace ModuleLibrary
         /// <returns>Extended message.</returns>
         private string AddBaseClassNameToMsg(string devName, string chanName, string message) // remove hardcoded module library name from log
         {
-            string nameParts = base.ToString();
-            string[] names = nameParts.Split('.');
+            string fullName = base.ToString();
+            string[] names = fullName.Split('.');
             // The device and channel are joined with the same connector the name translator uses,
             // so logged names match the mapping file notation.
             return "<" + names[names.Length - 1] + "[" + devName + NameTranslator.CONNECTION_CHAR + chanName + "]> " + message;

@@ -116,7 +116,6 @@ namespace ModuleLibrary
         private byte[] CreateCommandPacket(Direction dir, Speed speed, int Count)
         {
             StringBuilder command = new StringBuilder(":UO");
-            byte[] commandArr;
 
             switch (dir)
             {
@@ -151,9 +150,7 @@ namespace ModuleLibrary
             command.Append(Count);
             command.Append("\r\n");
 
-            commandArr = Encoding.ASCII.GetBytes(command.ToString());
-
-            return commandArr;
+            return Encoding.ASCII.GetBytes(command.ToString());
         }
 
         /// <summary>
@@ -164,7 +161,6 @@ namespace ModuleLibrary
         private byte[] CreateCommandPacket(byte[] channels, int duration)
         {
             StringBuilder command = new StringBuilder(":UT");
-            byte[] commandArr;
 
             command.Append("00000");
 
@@ -203,9 +199,7 @@ namespace ModuleLibrary
             command.Append(duration);
             command.Append("\r\n");
             
-            commandArr = Encoding.ASCII.GetBytes(command.ToString());
-
-            return commandArr;    
+            return Encoding.ASCII.GetBytes(command.ToString());
         }
 
         private void HandleButtons(string devName, string buttonsNames, int duration)
@@ -277,7 +271,7 @@ namespace ModuleLibrary
         private string[] RemoveRedundantButtons(string devName, string[] buttons) // remove duplicities and buttons which are on one port and have same pin
         {
             List<string> allChannels = new List<string>();
-            List<string> addrs = new List<string>(); // list of "module、pin" configurations
+            List<string> addrs = new List<string>(); // list of "module#pin" configurations
             byte module, pin;
 
             foreach (string channel in buttons)
