@@ -7,8 +7,8 @@ namespace SerialLinkLayer
     class CyclicRedundancyCheck
     {
         public byte LastCrc;
-        private readonly byte[] ui8_r1 = new byte[] { 0, 94, 188, 226, 97, 63, 221, 131, 194, 156, 126, 32, 163, 253, 31, 65 };
-        private readonly byte[] ui8_r2 = new byte[] { 0, 157, 35, 190, 70, 219, 101, 248, 140, 17, 175, 50, 202, 87, 233, 116 };
+        private readonly byte[] lowNibbleTable = new byte[] { 0, 94, 188, 226, 97, 63, 221, 131, 194, 156, 126, 32, 163, 253, 31, 65 };
+        private readonly byte[] highNibbleTable = new byte[] { 0, 157, 35, 190, 70, 219, 101, 248, 140, 17, 175, 50, 202, 87, 233, 116 };
 
         public CyclicRedundancyCheck(byte seed)
         {
@@ -19,21 +19,21 @@ namespace SerialLinkLayer
 
         public byte ProcessBlockOfData(byte[] data)
         {
-            byte loc_u8;
+            byte tableIndex;
             for (int cnt = 0; cnt < data.Length; cnt++)
             {
-                loc_u8 = (byte)(data[cnt] ^ LastCrc);
+                tableIndex = (byte)(data[cnt] ^ LastCrc);
                 // Low and high nibbles index separate 16-entry tables, and their XOR is the new
                 // CRC.
-                LastCrc = (byte)(ui8_r1[loc_u8 & 0x0f] ^ ui8_r2[loc_u8 >> 4]);
+                LastCrc = (byte)(lowNibbleTable[tableIndex & 0x0f] ^ highNibbleTable[tableIndex >> 4]);
             }
             return LastCrc;
         }
 
         public void ProcessByte(byte data)
         {
-            byte loc_u8 = (byte)(data ^ LastCrc);
-            LastCrc = (byte)(ui8_r1[loc_u8 & 0x0f] ^ ui8_r2[loc_u8 >> 4]);
+            byte tableIndex = (byte)(data ^ LastCrc);
+            LastCrc = (byte)(lowNibbleTable[tableIndex & 0x0f] ^ highNibbleTable[tableIndex >> 4]);
         }
     }
 }

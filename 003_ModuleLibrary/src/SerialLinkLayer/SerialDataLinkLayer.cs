@@ -392,18 +392,18 @@ namespace SerialLinkLayer
         {
             do
             {
-                SendResultEnum m_waitingResult;
+                SendResultEnum waitingResult;
                 lock (AsyncResponse)
                 {
                     while (AsyncResponse.Count == 0 && SerialPortInst.IsOpen) Monitor.Wait(AsyncResponse, PERIODIC_THREAD_CHECK);
                     // Leaves the lock through break; results still queued when the port closes are
                     // not delivered.
                     if (!SerialPortInst.IsOpen) break;
-                    m_waitingResult = AsyncResponse.Dequeue();
+                    waitingResult = AsyncResponse.Dequeue();
                 }
                 // Handlers run on this thread, outside the queue lock, so a slow handler delays
                 // only later results.
-                if (m_AsyncSendResult != null) m_AsyncSendResult(m_waitingResult);
+                if (m_AsyncSendResult != null) m_AsyncSendResult(waitingResult);
             } while (true);
         }
 
@@ -570,13 +570,13 @@ namespace SerialLinkLayer
                 data.Add(START_BYTE);
                 // The high length nibble and the frame number share the first header byte; a
                 // length up to 0x0FFF never reaches the 0x40 bit.
-                byte rowData = (byte)(appData.Length >> 8);
-                rowData |= messageCounter;
-                crc.ProcessByte(rowData);
-                AddDataToList(data, rowData);
-                rowData = (byte)(appData.Length & 0x00FF);
-                crc.ProcessByte(rowData);
-                AddDataToList(data, rowData);
+                byte headerByte = (byte)(appData.Length >> 8);
+                headerByte |= messageCounter;
+                crc.ProcessByte(headerByte);
+                AddDataToList(data, headerByte);
+                headerByte = (byte)(appData.Length & 0x00FF);
+                crc.ProcessByte(headerByte);
+                AddDataToList(data, headerByte);
                 for (int cnt = 0; cnt < appData.Length; cnt++)
                 {
                     crc.ProcessByte(appData[cnt]);
@@ -766,9 +766,9 @@ namespace SerialLinkLayer
                 // receive state machine.
                 byte[] data = new byte[SerialPortInst.BytesToRead];
                 SerialPortInst.Read(data, 0, data.Length);
-                foreach (byte msb in data)
+                foreach (byte receivedByte in data)
                 {
-                    RemovePrefix(msb);
+                    RemovePrefix(receivedByte);
                 }
             }
             catch
