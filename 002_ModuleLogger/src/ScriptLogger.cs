@@ -259,11 +259,10 @@ namespace ModuleLogger
                 {
                     using (System.IO.FileStream fs = new FileStream(m_file, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
                     {
-                        byte b;
                         fs.Seek(-1, SeekOrigin.End);
                         int lastTagSymbol = 0;
 
-                        while ((b = (byte)fs.ReadByte()) != '<')
+                        while (fs.ReadByte() != '<')
                         {
                             fs.Seek(-lastTagSymbol, SeekOrigin.End);
                             lastTagSymbol++;

@@ -107,11 +107,11 @@ namespace ModuleLogger
             {
                 writer.WriteAttributeString("failure", "FATAL ERROR");
             }
-            XmlSerializer ser1 = new XmlSerializer(typeof(string));
-            ser1.Serialize(writer, this.Message);
+            XmlSerializer serializer = new XmlSerializer(typeof(string));
+            serializer.Serialize(writer, this.Message);
             if (!string.IsNullOrEmpty(this.Data))
             {
-                ser1.Serialize(writer, this.Data);
+                serializer.Serialize(writer, this.Data);
             }
         }
     }
